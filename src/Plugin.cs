@@ -48,7 +48,8 @@ public class Plugin : BaseUnityPlugin
         InfoLog("Creating patches!");
 
         harmony.PatchAll(typeof(Patches));
-        harmony.PatchAll(typeof(LightFlickerEffect));
+        harmony.PatchAll(typeof(LightFlickerEffectPatch));
+        harmony.PatchAll(typeof(DebugPatch));
         harmony.PatchAll(typeof(RpcCollectionLoader));
 
         if (DependencyChecker.IsGroanTubeModInstalled())

@@ -27,7 +27,7 @@ namespace RealBackroomsPatch {
                 _networkPrefabInstanceId = -1;
             }
             if (_networkHandlerHost != null) {
-                UnityEngine.Object.Destroy(_networkHandlerHost);
+                UnityEngine.Object.Destroy(_networkHandlerHost.gameObject);
                 _networkHandlerHost = null;
                 _networkPrefabInstanceId = -1;
             }
