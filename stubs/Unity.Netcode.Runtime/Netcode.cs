@@ -75,10 +75,10 @@ namespace Unity.Netcode
             foreach (var behaviour in gameObject.GetComponents<NetworkBehaviour>()) behaviour.OnNetworkSpawn();
         }
 
-        public void Despawn(bool destroy = true)
+        public void Despawn()
         {
             IsSpawned = false;
-            if (destroy) Destroy(gameObject);
+            Destroy(gameObject);
         }
     }
 
