@@ -24,7 +24,7 @@ public static class Patches
 {
     /// <summary>
     /// Steam ids of players who cannot die right now. DisablePlayerDeath adds an entry and its
-    /// timer removes it, and PreventPlayerDeath reads the list.
+    /// timer removes it on a thread-pool thread, and PreventPlayerDeath reads the list; all three lock it.
     /// </summary>
     private static readonly List<ulong> _ImmortalPlayers = new();
 
@@ -120,8 +120,9 @@ public static class Patches
         if (Plugin.backroomsConfig.ShouldPreventDeathTeleport.Value)
             return true;
 
-        if (!_ImmortalPlayers.Contains(__instance.playerSteamId))
-            return true;
+        lock (_ImmortalPlayers)
+            if (!_ImmortalPlayers.Contains(__instance.playerSteamId))
+                return true;
 
         __result = false;
         return false;
@@ -315,13 +316,13 @@ public static class Patches
         PlayerControllerB player
     )
     {
-        _ImmortalPlayers.Add(player.playerSteamId);
+        lock (_ImmortalPlayers) _ImmortalPlayers.Add(player.playerSteamId);
 
         Timer timer = null;
 
         timer = new Timer(_ =>
         {
-            _ImmortalPlayers.Remove(player.playerSteamId);
+            lock (_ImmortalPlayers) _ImmortalPlayers.Remove(player.playerSteamId);
             // The null-conditional covers a callback that runs before the assignment to timer has
             // finished.
             timer?.Dispose();
@@ -363,6 +364,7 @@ public static class Patches
             (int)player.playerClientId, bodyVelocity, (int)causeOfDeath, player, deathAnimation,
             positionTransform
         );
+        Object.Destroy(spawnDeadBodyPositionObject);
 
         player.deadBody.canBeGrabbedBackByPlayers = true;
 
@@ -479,9 +481,9 @@ public static class Patches
 
         Plugin.InfoLog($"Teleport chance: {teleportChance}!");
 
-        // The int overload of Random.Range excludes the maximum, so rolls are 1 to 99. A chance of
+        // The int overload of Random.Range excludes the maximum, so rolls are 1 to 100. A chance of
         // 100 always passes and 0 never does.
-        var rolledChance = UnityEngine.Random.Range(1, 100);
+        var rolledChance = UnityEngine.Random.Range(1, 101);
 
         Plugin.InfoLog($"Rolled chance: {rolledChance}!");
 

@@ -130,6 +130,7 @@ public class Plugin : BaseUnityPlugin
                 LoadAudioClipFromFile(new System.Uri(Path.Combine(carpetAudioPath, $"CarpetStep{i}.wav")),
                     $"CarpetStep{i}");
             CarpetSounds[sound] = carpetAudioClip;
+            if (carpetAudioClip == null) continue;
 
             InfoLog($"Loaded clip '{carpetAudioClip.name}'!");
         }
@@ -151,6 +152,7 @@ public class Plugin : BaseUnityPlugin
             if (!fileName.ToLower().StartsWith("music")) continue;
 
             var musicAudioClip = LoadAudioClipFromFile(new System.Uri(file), fileName[..^4]);
+            if (musicAudioClip == null) continue;
             MusicSounds.Add(musicAudioClip);
             InfoLog($"Loaded clip '{musicAudioClip.name}'!");
         }

@@ -29,16 +29,18 @@ namespace RealBackroomsPatch {
             if (_networkHandlerHost != null) {
                 UnityEngine.Object.Destroy(_networkHandlerHost.gameObject);
                 _networkHandlerHost = null;
-                _networkPrefabInstanceId = -1;
+                _networkHandlerHostInstanceId = -1;
             }
         }
 
         [HarmonyPostfix, HarmonyPatch(typeof(StartOfRound), "Awake")]
         public static void SpawnNetworkHandler1() {
-            _networkPrefab = NetworkPrefabs.CreateNetworkPrefab("RpcCollectionHandler");
-            _networkPrefab.AddComponent<RpcCollection>();
-            _networkPrefabInstanceId = _networkPrefab.GetInstanceID();
-            UnityEngine.Object.DontDestroyOnLoad(_networkPrefab);
+            if (_networkPrefab == null || UnityEngine.Object.FindObjectFromInstanceID(_networkPrefabInstanceId) == null) {
+                _networkPrefab = NetworkPrefabs.CreateNetworkPrefab("RpcCollectionHandler");
+                _networkPrefab.AddComponent<RpcCollection>();
+                _networkPrefabInstanceId = _networkPrefab.GetInstanceID();
+                UnityEngine.Object.DontDestroyOnLoad(_networkPrefab);
+            }
 
             if (NetworkManager.Singleton.IsHost || NetworkManager.Singleton.IsServer) {
                 // Network Object already exists

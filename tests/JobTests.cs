@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,6 +41,32 @@ public class JobTests : HostTests
         Assert.Equal(new[] { "Music1" }, Plugin.MusicSounds.Select(c => c.name));
         var tube = Harmony.GetPatchInfo(typeof(GroanTubeItem).GetMethod("ItemActivate"));
         Assert.Contains(tube.Prefixes, p => p.owner == "ZaldaNix.RealBackroomsPatch");
+    }
+
+    [Fact]
+    public void Load_GoesOnPastASoundThatFailsToLoad()
+    {
+        var sounds = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!, "sounds");
+        var step = Path.Combine(sounds, "CarpetSound", "CarpetStep2.wav");
+        var bad = Path.Combine(sounds, "Music", "music0.wav");
+        var (carpet, music) = (Plugin.CarpetSounds.ToArray(), Plugin.MusicSounds.ToList());
+        File.Move(step, step + ".off");
+        File.WriteAllText(bad, "not a wav");
+        try
+        {
+            var load = (IEnumerator)AccessTools.Method(typeof(Plugin), "LoadAudioClips").Invoke(null, null)!;
+            while (load.MoveNext()) { }
+            Assert.True(Plugin.CarpetSounds[1] == null && Plugin.CarpetSounds[3].name == "CarpetStep4");
+            Assert.Equal(new[] { "Music1", "Music1" }, Plugin.MusicSounds.Select(c => c.name));
+        }
+        finally
+        {
+            File.Move(step + ".off", step);
+            File.Delete(bad);
+            carpet.CopyTo(Plugin.CarpetSounds, 0);
+            Plugin.MusicSounds.Clear();
+            Plugin.MusicSounds.AddRange(music);
+        }
     }
 
     [Fact]
