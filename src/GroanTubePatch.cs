@@ -15,7 +15,7 @@ public class GroanTubePatch
     public static MethodBase TargetMethod()
     {
         var type = AccessTools.GetTypesFromAssembly(typeof(Loader).Assembly)
-            .FirstOrDefault(type1 => type1.Name.Contains("GroanTubeItem"));
+            .FirstOrDefault(assemblyType => assemblyType.Name.Contains("GroanTubeItem"));
         return type == null ? null : AccessTools.FirstMethod(type, method => method.Name.Contains("ItemActivate"));
     }
 

@@ -289,9 +289,9 @@ public static class Patches
 
             foreach (var prefix in patchInfo.Prefixes)
             {
-                var method2 = prefix.GetMethod(backroomsMethod);
+                var prefixMethod = prefix.GetMethod(backroomsMethod);
 
-                if (!CompareMethodInfoAndMethodBase(backroomsMethod, method2))
+                if (!CompareMethodInfoAndMethodBase(backroomsMethod, prefixMethod))
                     continue;
 
                 // Removes every prefix on the method that is registered under that owner's Harmony

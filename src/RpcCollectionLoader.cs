@@ -34,7 +34,7 @@ namespace RealBackroomsPatch {
         }
 
         [HarmonyPostfix, HarmonyPatch(typeof(StartOfRound), "Awake")]
-        public static void SpawnNetworkHandler1() {
+        public static void SpawnNetworkHandlerOnAwake() {
             if (_networkPrefab == null || UnityEngine.Object.FindObjectFromInstanceID(_networkPrefabInstanceId) == null) {
                 _networkPrefab = NetworkPrefabs.CreateNetworkPrefab("RpcCollectionHandler");
                 _networkPrefab.AddComponent<RpcCollection>();
@@ -56,7 +56,7 @@ namespace RealBackroomsPatch {
 
         // OnEnable patches for late instantiation of GameObjects
         [HarmonyPostfix, HarmonyPatch(typeof(StartOfRound), "OnEnable")]
-        public static void SpawnNetworkHandler2() {
+        public static void SpawnNetworkHandlerOnEnable() {
             // instanceID is required, since UnityEngine.Object will instantiate fake objects, during an OnDestroy
             if (_networkPrefab == null || UnityEngine.Object.FindObjectFromInstanceID(_networkPrefabInstanceId) == null) {
                 _networkPrefab = NetworkPrefabs.CreateNetworkPrefab("RpcCollectionHandler");
