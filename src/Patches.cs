@@ -536,12 +536,9 @@ public static class Patches
         {
             // CarpetSounds[0..3] replace WoodStep1..WoodStep4. RestoreVanillaSounds undoes exactly
             // these four.
-            for (var i = 1; i <= 4; i++)
+            for (var i = 1; i <= Plugin.CARPET_SOUNDS_SIZE; i++)
             {
-                var sound = i - 1;
-                var carpetAudioClip = Plugin.CarpetSounds[sound];
-
-                SoundTool.ReplaceAudioClip($"WoodStep{i}", carpetAudioClip);
+                SoundTool.ReplaceAudioClip($"WoodStep{i}", Plugin.CarpetSounds[i - 1]);
             }
 
             player.gameObject.AddComponent<MusicPlayer>();

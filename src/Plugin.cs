@@ -21,7 +21,7 @@ namespace RealBackroomsPatch;
 public class Plugin : BaseUnityPlugin
 {
     /// <summary>
-    /// Must stay 4 to match the WoodStep1..4 loop in Patches.
+    /// One clip for each of the game's WoodStep1..4 sounds, which Patches replaces and restores.
     /// </summary>
     public const int CARPET_SOUNDS_SIZE = 4;
 
@@ -115,21 +115,20 @@ public class Plugin : BaseUnityPlugin
         var audioPath = Path.Combine(assemblyDirectory, "sounds");
         audioPath = Directory.Exists(audioPath)
             ? audioPath
-            : Path.Combine(assemblyDirectory);
+            : assemblyDirectory;
 
         var carpetAudioPath = Path.Combine(audioPath, "CarpetSound");
         carpetAudioPath = Directory.Exists(carpetAudioPath)
             ? carpetAudioPath
-            : Path.Combine(assemblyDirectory);
+            : assemblyDirectory;
 
         // Expects CarpetStep1.wav to CarpetStep4.wav, which fill indices 0 to 3.
         for (var i = 1; i <= CARPET_SOUNDS_SIZE; i++)
         {
-            var sound = i - 1;
             var carpetAudioClip =
                 LoadAudioClipFromFile(new System.Uri(Path.Combine(carpetAudioPath, $"CarpetStep{i}.wav")),
                     $"CarpetStep{i}");
-            CarpetSounds[sound] = carpetAudioClip;
+            CarpetSounds[i - 1] = carpetAudioClip;
             if (carpetAudioClip == null) continue;
 
             InfoLog($"Loaded clip '{carpetAudioClip.name}'!");
@@ -140,7 +139,7 @@ public class Plugin : BaseUnityPlugin
         var musicAudioPath = Path.Combine(audioPath, "Music");
         musicAudioPath = Directory.Exists(musicAudioPath)
             ? musicAudioPath
-            : Path.Combine(assemblyDirectory);
+            : assemblyDirectory;
 
         foreach (var file in Directory.EnumerateFiles(musicAudioPath))
         {
