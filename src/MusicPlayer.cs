@@ -1,7 +1,5 @@
 using System.Collections;
-using System.Collections.Generic;
 using JetBrains.Annotations;
-using UnityEngine.Networking;
 
 namespace RealBackroomsPatch;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.Networking;
 using Debug = System.Diagnostics.Debug;

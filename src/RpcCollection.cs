@@ -1,6 +1,4 @@
 using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 
